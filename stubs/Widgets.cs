@@ -233,10 +233,8 @@ public class InventorySlotWidget : Widget
         m_slotIndex = slotIndex;
     }
 
-    /// <summary>Keeps the drag data as this frame's highlight.</summary>
+    /// <summary>Keeps the drag data as the slot's highlight.</summary>
     public void DragOver(Widget dragWidget, object data) => m_dragHighlight = data;
-
-    public override void Update() => m_dragHighlight = null;
 }
 
 /// <summary>The hotbar: slot widgets for the player's slots 0-9.</summary>
