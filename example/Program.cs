@@ -82,7 +82,7 @@ static Key? KeyOf(string name) => name switch
     _ => null,
 };
 
-static string NameOf(int value) => BlocksManager.Blocks[Terrain.ExtractContents(value)].GetDisplayName(null!, value);
+string NameOf(int value) => BlocksManager.Blocks[Terrain.ExtractContents(value)].GetDisplayName(host.Project.FindSubsystem<SubsystemTerrain>(true), value);
 
 void Show()
 {

@@ -34,15 +34,11 @@ public sealed class GameHost
             creative.AddSlotItems(i, i + 1, 1);
         Processing.Recipes[BlocksManager.Sand] = BlocksManager.Glass;
 
-        var processingSlot = new InventorySlotWidget { Name = "ProcessingSlot", Size = new Vector2(60, 60) };
-        processingSlot.AssignInventorySlot(Processing, 0);
-        var resultSlot = new InventorySlotWidget { Name = "ResultSlot", Size = new Vector2(60, 60) };
-        resultSlot.AssignInventorySlot(Processing, 1);
         Panels = new Dictionary<string, ContainerWidget>
         {
             ["chest"] = Panel(new CanvasWidget(), (Slots(new GridPanelWidget(), Chest, 0, 16, 8), 0)),
             ["inventory"] = Panel(new FullInventoryWidget()),
-            ["processing"] = Panel(new CanvasWidget(), (processingSlot, 0), (resultSlot, 120)),
+            ["processing"] = Panel(new CanvasWidget(), (Slot(Processing, 0, "ProcessingSlot"), 0), (Slot(Processing, 1, "ResultSlot"), 120)),
             ["creative"] = Panel(new CreativeInventoryWidget(), (Slots(new GridPanelWidget(), creative, 0, creative.SlotsCount, 8), 0)),
         };
     }
@@ -94,12 +90,18 @@ public sealed class GameHost
     {
         for (int i = 0; i < count; i++)
         {
-            var slot = new InventorySlotWidget { Size = new Vector2(60, 60) };
-            slot.AssignInventorySlot(inventory, first + i);
+            InventorySlotWidget slot = Slot(inventory, first + i, "");
             grid.Children.Add(slot);
             grid.SetWidgetCell(slot, new Point2(i % columns, i / columns));
         }
         return grid;
+    }
+
+    private static InventorySlotWidget Slot(IInventory inventory, int slotIndex, string name)
+    {
+        var slot = new InventorySlotWidget { Name = name, Size = new Vector2(60, 60) };
+        slot.AssignInventorySlot(inventory, slotIndex);
+        return slot;
     }
 
     private sealed class Injector : IModInjector

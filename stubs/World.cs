@@ -213,8 +213,12 @@ public class ComponentInventory : Component, IInventory
 
     public void DropAllItems(Vector3 position)
     {
+        SubsystemPickables pickables = Project.FindSubsystem<SubsystemPickables>(true);
         for (int i = 0; i < SlotsCount; i++)
-            Project.FindSubsystem<SubsystemPickables>(true).AddPickable(_values[i], RemoveSlotItems(i, _counts[i]), position, null, null);
+        {
+            if (_counts[i] > 0)
+                pickables.AddPickable(_values[i], RemoveSlotItems(i, _counts[i]), position, null, null);
+        }
     }
 }
 
