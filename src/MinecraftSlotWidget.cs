@@ -1,8 +1,6 @@
 namespace MinecraftPcControls;
 
 using System;
-using System.Collections.Concurrent;
-using System.Diagnostics.CodeAnalysis;
 using Engine;
 using Game;
 
