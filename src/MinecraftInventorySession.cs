@@ -355,7 +355,7 @@ internal sealed class MinecraftInventorySession
 
     private bool TryProcessHeldItem(MinecraftSlotWidget slot, bool single)
     {
-        IInventory inventory = slot.SlotInventory!;
+        IInventory inventory = slot.SlotInventory;
         int capacity = inventory.GetSlotProcessCapacity(slot.SlotIndex, _heldValue);
         if (capacity <= 0)
             return false;
@@ -363,8 +363,7 @@ internal sealed class MinecraftInventorySession
         // With single set only one item is offered; for 10 held and capacity 4, 4 are accepted and
         // 6 stay held.
         int accepted = Math.Min(desired, capacity);
-        int originalValue = _heldValue;
-        inventory.ProcessSlotItems(slot.SlotIndex, originalValue, desired, accepted, out int processedValue, out int processedCount);
+        inventory.ProcessSlotItems(slot.SlotIndex, _heldValue, desired, accepted, out int processedValue, out int processedCount);
         _heldCount -= accepted;
         // The cursor is cleared before the result is looked at so the result can become the new
         // held stack.
@@ -428,7 +427,7 @@ internal sealed class MinecraftInventorySession
 
     private void LeftClick(MinecraftSlotWidget slot)
     {
-        IInventory inventory = slot.SlotInventory!;
+        IInventory inventory = slot.SlotInventory;
         int index = slot.SlotIndex;
         int count = inventory.GetSlotCount(index);
         if (_heldCount == 0)
@@ -487,7 +486,7 @@ internal sealed class MinecraftInventorySession
 
     private void RightClick(MinecraftSlotWidget slot)
     {
-        IInventory inventory = slot.SlotInventory!;
+        IInventory inventory = slot.SlotInventory;
         int count = inventory.GetSlotCount(slot.SlotIndex);
         if (_heldCount == 0)
         {
@@ -528,7 +527,7 @@ internal sealed class MinecraftInventorySession
     {
         if (_heldCount == 0 || amount <= 0 || !CanPlace(slot, _heldValue))
             return 0;
-        IInventory inventory = slot.SlotInventory!;
+        IInventory inventory = slot.SlotInventory;
         int index = slot.SlotIndex;
         int before = inventory.GetSlotCount(index);
         // For 64 capacity, 60 in the slot and 10 held, at most 4 are put.
@@ -583,16 +582,16 @@ internal sealed class MinecraftInventorySession
             return;
         int capacity = 0;
         foreach (MinecraftSlotWidget slot in _slots)
-            capacity = Math.Max(capacity, slot.SlotInventory!.GetSlotCapacity(slot.SlotIndex, _heldValue));
+            capacity = Math.Max(capacity, slot.SlotInventory.GetSlotCapacity(slot.SlotIndex, _heldValue));
         if (capacity <= 0)
             capacity = 64;
         // Slots from the panel and the hotbar can point to the same inventory slot, so they are
         // reduced to distinct pairs and no slot is taken twice.
-        foreach (MinecraftSlotWidget slot in _slots.DistinctBy(s => (s.SlotInventory!, s.SlotIndex)))
+        foreach (MinecraftSlotWidget slot in _slots.DistinctBy(s => (s.SlotInventory, s.SlotIndex)))
         {
             if (_heldCount >= capacity)
                 break;
-            IInventory inventory = slot.SlotInventory!;
+            IInventory inventory = slot.SlotInventory;
             int index = slot.SlotIndex;
             if (inventory.GetSlotCount(index) > 0 && inventory.GetSlotValue(index) == _heldValue)
                 _heldCount += inventory.RemoveSlotItems(index, capacity - _heldCount);
@@ -601,7 +600,7 @@ internal sealed class MinecraftInventorySession
 
     private void ShiftMove(MinecraftSlotWidget slot, double now)
     {
-        IInventory src = slot.SlotInventory!;
+        IInventory src = slot.SlotInventory;
         int n = slot.SlotIndex;
         int value = src.GetSlotValue(n);
         if (src.GetSlotCount(n) <= 0)
@@ -641,7 +640,7 @@ internal sealed class MinecraftInventorySession
         else
         {
             // In any other panel items move into every other open inventory, in slot order.
-            allTargets = _slots.Where(s => !ReferenceEquals(s.SlotInventory!, src)).Select(s => (s.SlotInventory!, s.SlotIndex)).Distinct().ToArray();
+            allTargets = _slots.Where(s => !ReferenceEquals(s.SlotInventory, src)).Select(s => (s.SlotInventory, s.SlotIndex)).Distinct().ToArray();
         }
         // Two passes: matching stacks are topped up first, then empty slots are filled.
         foreach (bool occupied in (bool[])[true, false])
@@ -682,7 +681,7 @@ internal sealed class MinecraftInventorySession
         if (input.IsKeyDownOnce(Key.Q))
         {
             // Q drops one item from the hovered slot, Control+Q drops the whole stack.
-            DropSlot(hover, input.IsKeyDown(Key.Control) ? hover.SlotInventory!.GetSlotCount(hover.SlotIndex) : 1);
+            DropSlot(hover, input.IsKeyDown(Key.Control) ? hover.SlotInventory.GetSlotCount(hover.SlotIndex) : 1);
             return;
         }
         // Keys 1 to 9 pick player inventory slots 0 to 8.
@@ -700,7 +699,7 @@ internal sealed class MinecraftInventorySession
     private void HotbarSwap(MinecraftSlotWidget hover, int hotbarSlot)
     {
         IInventory hotbar = _player.ComponentMiner.Inventory;
-        IInventory inventory = hover.SlotInventory!;
+        IInventory inventory = hover.SlotInventory;
         int index = hover.SlotIndex;
         // Swapping a hotbar slot with itself does nothing.
         if (hotbarSlot < 0 || hotbarSlot >= hotbar.SlotsCount || (ReferenceEquals(hotbar, inventory) && hotbarSlot == index))
@@ -754,7 +753,7 @@ internal sealed class MinecraftInventorySession
     {
         if (amount <= 0)
             return;
-        IInventory inv = slot.SlotInventory!;
+        IInventory inv = slot.SlotInventory;
         int n = slot.SlotIndex;
         int value = inv.GetSlotValue(n);
         int removed = inv.RemoveSlotItems(n, amount);
