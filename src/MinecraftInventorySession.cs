@@ -499,18 +499,18 @@ internal sealed class MinecraftInventorySession
         }
     }
 
-    private void PickUp(IInventory inv, int n, int amount)
+    private void PickUp(IInventory inventory, int slotIndex, int amount)
     {
-        if (amount <= 0 || inv.GetSlotCount(n) <= 0)
+        if (amount <= 0 || inventory.GetSlotCount(slotIndex) <= 0)
             return;
-        int value = inv.GetSlotValue(n);
-        int removed = inv.RemoveSlotItems(n, amount);
+        int value = inventory.GetSlotValue(slotIndex);
+        int removed = inventory.RemoveSlotItems(slotIndex, amount);
         if (removed <= 0)
             return;
         _heldValue = value;
         _heldCount = removed;
-        _originInventory = inv;
-        _originSlot = n;
+        _originInventory = inventory;
+        _originSlot = slotIndex;
     }
 
     private static bool CanPlace(MinecraftSlotWidget slot, int value)
@@ -601,9 +601,9 @@ internal sealed class MinecraftInventorySession
     private void ShiftMove(MinecraftSlotWidget slot, double now)
     {
         IInventory src = slot.SlotInventory;
-        int n = slot.SlotIndex;
-        int value = src.GetSlotValue(n);
-        if (src.GetSlotCount(n) <= 0)
+        int slotIndex = slot.SlotIndex;
+        int value = src.GetSlotValue(slotIndex);
+        if (src.GetSlotCount(slotIndex) <= 0)
             return;
         // A second shift click within 0.35 s on the same inventory and item value moves every
         // matching stack from that inventory, not only the clicked one.
@@ -617,14 +617,14 @@ internal sealed class MinecraftInventorySession
                 QuickMove(src, index);
             return;
         }
-        QuickMove(src, n);
+        QuickMove(src, slotIndex);
     }
 
-    private void QuickMove(IInventory src, int n)
+    private void QuickMove(IInventory src, int slotIndex)
     {
-        if (src.GetSlotCount(n) <= 0)
+        if (src.GetSlotCount(slotIndex) <= 0)
             return;
-        int value = src.GetSlotValue(n);
+        int value = src.GetSlotValue(slotIndex);
         (IInventory inventory, int index)[] allTargets;
         // Inside the full inventory panel the player's own inventory moves between slots below 10
         // and the rest, since there is no other container.
@@ -633,8 +633,8 @@ internal sealed class MinecraftInventorySession
             int count = src.SlotsCount;
             // With 40 slots, a click on slot 3 looks at 10..39 and a click on slot 20 looks at
             // 0..9.
-            int from = n < 10 ? 10 : 0;
-            int to = n < 10 ? count : Math.Min(count, 10);
+            int from = slotIndex < 10 ? 10 : 0;
+            int to = slotIndex < 10 ? count : Math.Min(count, 10);
             allTargets = Enumerable.Range(from, Math.Max(0, to - from)).Select(i => (src, i)).ToArray();
         }
         else
@@ -647,7 +647,7 @@ internal sealed class MinecraftInventorySession
         {
             foreach ((IInventory inventory, int index) in allTargets)
             {
-                if (src.GetSlotCount(n) <= 0)
+                if (src.GetSlotCount(slotIndex) <= 0)
                     return;
                 int count = inventory.GetSlotCount(index);
                 if (occupied != count > 0 || count > 0 && inventory.GetSlotValue(index) != value)
@@ -655,8 +655,8 @@ internal sealed class MinecraftInventorySession
                 int room = inventory.GetSlotCapacity(index, value) - count;
                 if (room <= 0)
                     continue;
-                int want = Math.Min(src.GetSlotCount(n), room);
-                int taken = src.RemoveSlotItems(n, want);
+                int want = Math.Min(src.GetSlotCount(slotIndex), room);
+                int taken = src.RemoveSlotItems(slotIndex, want);
                 if (taken <= 0)
                     continue;
                 int placed = 0;
@@ -668,7 +668,7 @@ internal sealed class MinecraftInventorySession
                 finally
                 {
                     if (placed < taken)
-                        src.AddSlotItems(n, value, taken - placed);
+                        src.AddSlotItems(slotIndex, value, taken - placed);
                 }
             }
         }
@@ -753,12 +753,12 @@ internal sealed class MinecraftInventorySession
     {
         if (amount <= 0)
             return;
-        IInventory inv = slot.SlotInventory;
-        int n = slot.SlotIndex;
-        int value = inv.GetSlotValue(n);
-        int removed = inv.RemoveSlotItems(n, amount);
+        IInventory inventory = slot.SlotInventory;
+        int slotIndex = slot.SlotIndex;
+        int value = inventory.GetSlotValue(slotIndex);
+        int removed = inventory.RemoveSlotItems(slotIndex, amount);
         if (removed > 0)
-            SpawnDrop(value, removed, inv.Project);
+            SpawnDrop(value, removed, inventory.Project);
     }
 
     private void DropCursor(int amount)
